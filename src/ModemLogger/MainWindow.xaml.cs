@@ -406,7 +406,7 @@ namespace ModemLogger
                         this.btnLogBrowse.IsEnabled = true;
                         this.cboSegment.IsEnabled = true;
                         this.btnStartStop.Content = "Start";
-                        this.lblStatus.Content = string.Format("Cannot open {0}", _comPort);
+                        this.lblStatus.Content = string.Format("Cannot open COM{0}", _comPort);
                         this.lblStatus.Foreground = Brushes.Gray;
                         return;
                     }
@@ -522,8 +522,7 @@ namespace ModemLogger
         }
 
         /// <summary>
-        /// Shows or hides the two extra rows and recentres the window in the work area; the
-        /// position uses the actual size from before the height change.
+        /// Shows or hides the two extra rows and recentres the window in the work area.
         /// </summary>
         private void ChkAdvanced_Click(object sender, RoutedEventArgs e)
         {
@@ -542,8 +541,8 @@ namespace ModemLogger
                 this.rowLog.Height = (GridLength)gridLengthConverter.ConvertFromString("0");
             }
 
-            var width = this.ActualWidth;
-            var height = this.ActualHeight;
+            var width = this.Width;
+            var height = this.Height;
 
             var left = (SystemParameters.WorkArea.Width - width) / 2 + SystemParameters.WorkArea.Left;
             var top = (SystemParameters.WorkArea.Height - height) / 2 + SystemParameters.WorkArea.Top;
