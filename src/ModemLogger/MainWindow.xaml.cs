@@ -447,9 +447,19 @@ namespace ModemLogger
                             break;
                         }
                     }
-                    // Throws if no line mentions logBaudrate or the value is not a whole number,
-                    // with the UI already showing RECORDING.
-                    int baudrateV = Int32.Parse(baudrate);
+                    // A reply with no whole-number logBaudrate rolls the UI back as a failed open does.
+                    int baudrateV;
+                    if (!Int32.TryParse(baudrate, out baudrateV))
+                    {
+                        _state = Cmd.State.STOP;
+                        _startPressed = false;
+                        this.btnLogBrowse.IsEnabled = true;
+                        this.cboSegment.IsEnabled = true;
+                        this.btnStartStop.Content = "Start";
+                        this.lblStatus.Content = string.Format("No log baud rate from COM{0}", atport);
+                        this.lblStatus.Foreground = Brushes.Gray;
+                        return;
+                    }
 
                     if (!Cmd.ReadComPortData(_comPort, baudrateV, new Cmd.DelegateComPortHandler(ComPortDataReceivedHandler)))
                     {
@@ -599,6 +609,11 @@ namespace ModemLogger
             {
                 Console.WriteLine(ex.Message ?? "");
                 Console.WriteLine(ex.StackTrace ?? "");
+                // Shows the failure while recording; a Stop or unplug that closed the port is not one.
+                this.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (_state == Cmd.State.RUN) { this.lblStatus.Content = ex.Message; this.lblStatus.Foreground = Brushes.Gray; }
+                }));
             }
         }
 
