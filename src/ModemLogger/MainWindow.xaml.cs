@@ -15,10 +15,6 @@ using System.IO.Ports;
 
 namespace ModemLogger
 {
-    public class App : Application
-    {
-    }
-
     /// <summary>
     /// MainWindow.xaml 的互動邏輯
     /// </summary>
