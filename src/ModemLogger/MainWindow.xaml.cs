@@ -133,28 +133,23 @@ namespace ModemLogger
 
         private void addAboutInSystemMenu()
         {
-            //get the hwnd
-            IntPtr hWnd = this.Handle;
             //get the default hwnd menu
-            IntPtr hMenu = GetSystemMenu(hWnd, false);
+            IntPtr hMenu = GetSystemMenu(this.Handle, false);
 
             // Positions 5 and 6 place a separator and the About entry in the window's system menu;
             // the About entry's ID is what WndProc watches for.
             InsertMenu(hMenu, 5, MF_BYPOSITION | MF_SEPARATOR, 0, string.Empty);
             InsertMenu(hMenu, 6, MF_BYPOSITION, _AboutSysMenuID, "About");
 
-            HwndSource source = HwndSource.FromHwnd(Handle);
-            source.AddHook(new HwndSourceHook(WndProc));
+            HwndSource.FromHwnd(Handle).AddHook(new HwndSourceHook(WndProc));
         }
 
         protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);
-            IntPtr handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            HwndSource source = System.Windows.Interop.HwndSource.FromHwnd(handle);
+            HwndSource source = HwndSource.FromHwnd(this.Handle);
 
             if (source == null) return;
-            var mainHwnd = source.Handle;
             source.AddHook(new HwndSourceHook(this.HwndHandler));
         }
 
@@ -187,7 +182,7 @@ namespace ModemLogger
                         }
                     }));
 
-                    if ((int)wparam == DBT_DEVICEREMOVECOMPLETE)
+                    if (wp == DBT_DEVICEREMOVECOMPLETE)
                     {
                         Console.WriteLine("DbtDeviceremovecomplete");
                         Cmd.WriteLog(string.Format("[{0}] DbtDeviceremovecomplete", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")));
@@ -215,9 +210,7 @@ namespace ModemLogger
                                         {
                                             if (file.Name.StartsWith(_baseFileName))
                                             {
-                                                List<string> oneFile = new List<string>();
-                                                oneFile.Add(file.FullName);
-                                                Cmd.ZipFiles(oneFile, zipPath, string.Empty);
+                                                Cmd.ZipFiles(new List<string> { file.FullName }, zipPath, string.Empty);
                                                 Cmd.WriteLog(string.Format("[{0}] Zip {1} to {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), file.FullName, zipPath));
                                                 File.Delete(file.FullName);
                                             }
@@ -236,7 +229,7 @@ namespace ModemLogger
                             })).Start();
                         }
                     }
-                    else if ((int)wparam == DBT_DEVICEARRIVAL)
+                    else if (wp == DBT_DEVICEARRIVAL)
                     {
                         Console.WriteLine("DbtDevicearrival");
                         Cmd.WriteLog(string.Format("[{0}] DbtDevicearrival", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")));
@@ -307,10 +300,8 @@ namespace ModemLogger
 
             if (msg == WM_SYSCOMMAND)
             {
-                int smenu = wParam.ToInt32();
-
                 //respond only to the system menu
-                if (smenu == _AboutSysMenuID)
+                if (wParam.ToInt32() == _AboutSysMenuID)
                 {
                     AboutDialog about = new AboutDialog();
                     about.ShowDialog();
@@ -361,7 +352,7 @@ namespace ModemLogger
                 // The Stop button stays disabled for two seconds after Start so a quick second
                 // click cannot stop the port while it is still being opened.
                 DispatcherTimer timer = new DispatcherTimer();
-                timer.Interval = TimeSpan.FromSeconds((double)2);
+                timer.Interval = TimeSpan.FromSeconds(2);
                 timer.Tick += (o, args) =>
                 {
                     Cmd.WriteLog(string.Format("[{0}] The start button return to enable.", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")));
@@ -503,9 +494,7 @@ namespace ModemLogger
                                 // same folder, so it is matched too.
                                 if (file.Name.StartsWith(_baseFileName))
                                 {
-                                    List<string> oneFile = new List<string>();
-                                    oneFile.Add(file.FullName);
-                                    Cmd.ZipFiles(oneFile, zipPath, string.Empty);
+                                    Cmd.ZipFiles(new List<string> { file.FullName }, zipPath, string.Empty);
                                     Cmd.WriteLog(string.Format("[{0}] Zip {1} to {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), file.FullName, zipPath));
                                     System.IO.File.Delete(file.FullName);
                                 }
@@ -547,14 +536,8 @@ namespace ModemLogger
                 this.rowLog.Height = (GridLength)gridLengthConverter.ConvertFromString("0");
             }
 
-            var width = this.Width;
-            var height = this.Height;
-
-            var left = (SystemParameters.WorkArea.Width - width) / 2 + SystemParameters.WorkArea.Left;
-            var top = (SystemParameters.WorkArea.Height - height) / 2 + SystemParameters.WorkArea.Top;
-
-            this.Left = left;
-            this.Top = top;
+            this.Left = (SystemParameters.WorkArea.Width - this.Width) / 2 + SystemParameters.WorkArea.Left;
+            this.Top = (SystemParameters.WorkArea.Height - this.Height) / 2 + SystemParameters.WorkArea.Top;
         }
 
         #endregion
